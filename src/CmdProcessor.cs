@@ -165,13 +165,19 @@ namespace Mirovex.Core.Server
             };
         }
 
+        // The stream that a client's commands are read from and answered on; a subclass may wrap it.
+        protected virtual Stream GetClientStream(TcpClient client)
+        {
+            return client.GetStream();
+        }
+
         private void HandleClientComm(object client)
         {
             const int headerSize = 12; // MessageHeader struct uses 3 ints = 12 bytes
 
             TcpClient tcpClient = (TcpClient)client;
             MessageHeader header;
-            NetworkStream readStream = tcpClient.GetStream();
+            Stream readStream = GetClientStream(tcpClient);
             BufferedStream readBuffer = new BufferedStream(readStream, READ_BUFFER_SIZE);
             BufferedStream writeBuffer = new BufferedStream(readStream, WRITE_BUFFER_SIZE);
             Byte[] buffer = new byte[READ_BUFFER_SIZE];

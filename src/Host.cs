@@ -21,7 +21,7 @@ namespace Mirovex.Core.Server
 	/// </summary>
 	public class Host : ServiceBase
 	{
-		private const string _srvName = "Mirovex Core Server";
+		internal const string _srvName = "Mirovex Core Server";
 		
 		private RunMode _runMode;
 		/// <summary>
@@ -319,7 +319,7 @@ namespace Mirovex.Core.Server
 						{
 							ServerType = ServerType.CommandProcessor,
 							CommunicationProtocolVersion = Properties.Settings.Default.ServerCommProtocolVersion,
-							ConnectionType = Properties.Settings.Default.CmdConnType,
+							ConnectionType = ConnectionType.SSL.ToString(),
 							Host = Properties.Settings.Default.CmdHost,
 							Port = ssl.Port,
 							Path = Properties.Settings.Default.CmdPath

@@ -212,8 +212,7 @@ namespace Mirovex.Core.Server
 
 			if (_runMode == RunMode.Install)
 			{
-				// ManagedInstallerClass runs the installers in this assembly. The service start
-				// mode parsed from the arguments is not passed on.
+				// ManagedInstallerClass runs the installers in this assembly.
 				ManagedInstallerClass.InstallHelper(new string[] { Assembly.GetExecutingAssembly().Location });
 			}
 
@@ -251,8 +250,8 @@ namespace Mirovex.Core.Server
                                 Console.WriteLine("d<n> - display n on seven segment display");
                                 break;
                             case 'd':
-                                //convert the character after the command to a number
-                                Int16 val = Convert.ToInt16(buf[1]);
+                                //convert the rest of the line after the command to a number
+                                Int16 val = Convert.ToInt16(cmd.Substring(1));
                                 //IsoIODisplay takes an Int32, so create a tempVal of that type
                                 int tempVal = val;
                                 CmdObject display = new CmdObject("IsoIODisplay", tempVal);

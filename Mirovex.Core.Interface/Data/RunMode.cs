@@ -1,0 +1,14 @@
+namespace Mirovex.Core.Interface.Data
+{
+    /// <summary>
+    /// What the server was started to do, chosen by its command line.
+    /// </summary>
+    public enum RunMode
+    {
+        Run,
+        Help,
+        Install,
+        Uninstall,
+        Console
+    }
+}
