@@ -288,6 +288,11 @@ namespace Mirovex.Core.Server
 
             Console.WriteLine("Command Processor Disconnected.");
 
+            if (data != null)
+            {
+                data.Dispose();
+            }
+
             tcpClient.Close();
             tcpClient = null;
             readBuffer = null;
@@ -596,7 +601,8 @@ namespace Mirovex.Core.Server
                 ErrorString = String.Empty;
 
                 // Convert the command parameters to an array of objects
-                Object[] CommandParams = cobj.CommandParams.ToArray();
+                // A null parameter list is read as no parameters
+                Object[] CommandParams = cobj.CommandParams == null ? new Object[0] : cobj.CommandParams.ToArray();
 
                 // Create a response to the command
                 CmdResult cresult = new CmdResult(cobj.Command, cobj.ID);
@@ -627,7 +633,7 @@ namespace Mirovex.Core.Server
                                     cobj.Command,
                                     false);
 
-                            _debugStopWatchRemoveMe.Reset();            // same object is reused to avoid lots of heap thrashing
+                            _debugStopWatchRemoveMe.Restart();          // same object is reused to avoid lots of heap thrashing
 
                         }
 
@@ -722,15 +728,16 @@ namespace Mirovex.Core.Server
                     }
                     else
                     {
-                        ErrorString = string.Format("Invalid command: [{0}]", cobj.ToCommandString());
+                        string errorString = string.Format("Invalid command: [{0}]", cobj.ToCommandString());
+                        ErrorString = errorString;
 
                         // Write to the log
                         Core.NLog.CoreLogger.WriteToLog(
                             String.Empty, Core.NLog.LogLevel.Error, Core.NLog.EventIDs.None.ToString(),
-                            String.Empty, String.Empty, String.Empty, ErrorString, false);
+                            String.Empty, String.Empty, String.Empty, errorString, false);
 
                         // Reset before the return
-                        cresult.ErrorMessage = ErrorString;
+                        cresult.ErrorMessage = errorString;
                         bSuccess = false;
                     }
                 }
@@ -757,19 +764,20 @@ namespace Mirovex.Core.Server
                         }
                     }
 
-                    ErrorString = String.Format("Command [{0}({1})] caused error: {2}.", cobj.Command, cmdObjectParams, ex.Message);
+                    string errorString = String.Format("Command [{0}({1})] caused error: {2}.", cobj.Command, cmdObjectParams, ex.Message);
                     if (ex.InnerException != null)
                     {
-                        ErrorString += String.Format(" Inner exception: {0}", ex.InnerException.Message);
+                        errorString += String.Format(" Inner exception: {0}", ex.InnerException.Message);
                     }
+                    ErrorString = errorString;
 
                     // Reset before the return
-                    cresult.ErrorMessage = ErrorString;
+                    cresult.ErrorMessage = errorString;
 
                     // Write to the log
                     Core.NLog.CoreLogger.WriteToLog(
                         String.Empty, Core.NLog.LogLevel.Error, Core.NLog.EventIDs.None.ToString(),
-                        String.Empty, String.Empty, String.Empty, ErrorString, false);
+                        String.Empty, String.Empty, String.Empty, errorString, false);
 
                     cobj.Result.CommandResponse = new Alert(ex);
                     bSuccess = false;

@@ -169,7 +169,7 @@ namespace Mirovex.Core.Server
 				{
 					errmsg = string.Format("{0}; Inner Exception: {1}", errmsg, ex.InnerException.Message);
 				}
-				Console.WriteLine(errmsg, _runMode, EventLogEntryType.Error);
+				Console.WriteLine(errmsg);
 				Utils.WriteMsg(errmsg, _runMode, EventLogEntryType.Error);
 			}
 		}

@@ -171,7 +171,8 @@ namespace Mirovex.Core.Server
 					while (true)
 					{
 						Console.WriteLine("Press x<ENTER> to quit, c<ENTER> for command mode...");
-						string input = Console.ReadLine();
+						// End of input reads as x.
+						string input = Console.ReadLine() ?? "x";
 						// The check is a substring match, so any input containing an "x" quits,
 						// and an input containing both "x" and "c" quits.
 						if (input.ToLower().Contains("x"))
@@ -230,9 +231,8 @@ namespace Mirovex.Core.Server
 			while(true)
 			{
 				Console.Write(">");
-				String cmd = Console.ReadLine();
-				// ReadLine returns null at end of input, and then this call throws outside the try
-				// block.
+				// End of input reads as x, which leaves command mode.
+				String cmd = Console.ReadLine() ?? "x";
 				char[] buf = cmd.ToCharArray();
 				try
                 {
