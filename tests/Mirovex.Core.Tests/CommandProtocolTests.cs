@@ -4,10 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
-using Mirovex.Core.Instrument;
 using Mirovex.Core.Interface.Data;
-using Mirovex.Core.NLog;
-using Mirovex.Core.Server;
 using Xunit;
 
 namespace Mirovex.Core.Tests
@@ -38,11 +35,8 @@ namespace Mirovex.Core.Tests
         [Fact]
         public void CommandWithNullParameterListIsAnswered()
         {
-            SystemController.Current = new SystemController();
-            ConfigController.Current = new ConfigController(string.Empty, true, LogLevel.NONE);
-            InstrumentController.Current = new InstrumentController(string.Empty, true, LogLevel.NONE, false);
             CmdObject close = new CmdObject("CloseInstrument") { CommandParams = null };
-            Assert.True(new CmdProcessor().ProcessCmd(close));
+            Assert.True(TestSupport.NewCmdProcessor().ProcessCmd(close));
             Assert.Null(close.Result.ErrorMessage);
         }
 

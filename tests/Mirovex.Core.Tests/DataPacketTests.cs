@@ -1,6 +1,4 @@
 using System;
-using Mirovex.Core.Instrument;
-using Mirovex.Core.NLog;
 using Mirovex.Core.Server;
 using Xunit;
 
@@ -11,11 +9,7 @@ namespace Mirovex.Core.Tests
         [Fact]
         public void DataPacketsDecodeToWhatWasCreated()
         {
-            // CmdProcessor reads the controllers' commands when it is made.
-            SystemController.Current = new SystemController();
-            ConfigController.Current = new ConfigController(string.Empty, true, LogLevel.NONE);
-            InstrumentController.Current = new InstrumentController(string.Empty, true, LogLevel.NONE, false);
-            CmdProcessor cp = new CmdProcessor();
+            CmdProcessor cp = TestSupport.NewCmdProcessor();
 
             int[] ints = { 1, -2, int.MaxValue };
             double[] doubles = { 0.5, -1e300 };

@@ -7,8 +7,11 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
+using Mirovex.Core.Instrument;
 using Mirovex.Core.Interface;
 using Mirovex.Core.Interface.Data;
+using Mirovex.Core.NLog;
+using Mirovex.Core.Server;
 using Xunit;
 
 // The servers share their ports and static state, so the tests run one at a time.
@@ -20,6 +23,18 @@ namespace Mirovex.Core.Tests
     {
         public const int CmdPort = 5000;
         public const int SslPort = CmdPort + 5;
+
+        /// <summary>
+        /// A CmdProcessor in this process, over simulated controllers: it reads their commands
+        /// when it is made.
+        /// </summary>
+        public static CmdProcessor NewCmdProcessor()
+        {
+            SystemController.Current = new SystemController();
+            ConfigController.Current = new ConfigController(string.Empty, true, LogLevel.NONE);
+            InstrumentController.Current = new InstrumentController(string.Empty, true, LogLevel.NONE, false);
+            return new CmdProcessor();
+        }
 
         public static void WaitUntil(Func<bool> condition, Func<string> whatFailed)
         {
