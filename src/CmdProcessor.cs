@@ -24,7 +24,7 @@ namespace Mirovex.Core.Server
         private static System.Diagnostics.Stopwatch _debugStopWatchRemoveMe = new System.Diagnostics.Stopwatch();
         private List<System.Diagnostics.PerformanceCounter> perfCounters = null;
         private List<float> perfCounterMaxValues = null;
-        private List<Tuple<string, string>> perfCountersToMonintor = new List<Tuple<string, string>>
+        private List<Tuple<string, string>> perfCountersToMonitor = new List<Tuple<string, string>>
         {
             { new Tuple<string, string>("Process", "Thread Count") },       // must stay in this order
             { new Tuple<string, string>("Process", "Virtual Bytes") },
@@ -181,7 +181,7 @@ namespace Mirovex.Core.Server
             BufferedStream readBuffer = new BufferedStream(readStream, READ_BUFFER_SIZE);
             BufferedStream writeBuffer = new BufferedStream(readStream, WRITE_BUFFER_SIZE);
             Byte[] buffer = new byte[READ_BUFFER_SIZE];
-            int offset;
+            int bytesRead;
             MessageBuffer data = null;
 
             TraceMemoryUsage(true);
@@ -190,13 +190,13 @@ namespace Mirovex.Core.Server
             // This loop ends when the connection/stream ends
             while (true)
             {
-                offset = 0;
+                bytesRead = 0;
 
                 // Read from the incoming stream into the data buffer
                 try
                 {
                     // Blocking call to read bytes from client
-                    offset = readBuffer.Read(buffer, 0, buffer.Length);
+                    bytesRead = readBuffer.Read(buffer, 0, buffer.Length);
                 }
                 catch
                 {
@@ -206,7 +206,7 @@ namespace Mirovex.Core.Server
 
                 try
                 {
-                    if (offset == 0)
+                    if (bytesRead == 0)
                     {
                         // the client has disconnected
                         break;
@@ -216,11 +216,11 @@ namespace Mirovex.Core.Server
                     if (data == null)
                     {
                         data = new MessageBuffer();
-                        data.Add(buffer, offset);
+                        data.Add(buffer, bytesRead);
                     }
                     else
                     {
-                        data.Add(buffer, offset);
+                        data.Add(buffer, bytesRead);
                     }
 
                     // Process any complete commands that are stored in the buffer
@@ -234,10 +234,10 @@ namespace Mirovex.Core.Server
                         header.Flags = BitConverter.ToInt32(headerBytes, 8);
 
                         // if this was a complete message add up the byte total to see if there are more bytes left for the next command
-                        int offset2 = data.Length - (headerSize + header.Length);
+                        int bytesLeft = data.Length - (headerSize + header.Length);
 
                         // if there are not enough bytes, go back to reading more data. The sequence will be read in its entirety
-                        if (offset2 >= 0)
+                        if (bytesLeft >= 0)
                         {
                             CmdObject cobj = new CmdObject();
 
@@ -245,7 +245,7 @@ namespace Mirovex.Core.Server
                             // good and we should close the command processor and client connection
                             if (cobj.UnpackageData(data))
                             {
-                                MessageBuffer reduced = data.ReadIntoMsgBuffer(headerSize + header.Length, offset2);
+                                MessageBuffer reduced = data.ReadIntoMsgBuffer(headerSize + header.Length, bytesLeft);
                                 data.Dispose();
                                 data = reduced;
                                 reduced = null;
@@ -257,7 +257,7 @@ namespace Mirovex.Core.Server
                                     {
                                         CmdObject cmdAsync = cobj;
 
-                                        ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessCmcAndReturnResponseThread), new object[] { writeBuffer, cmdAsync });
+                                        ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessCmdAndReturnResponseThread), new object[] { writeBuffer, cmdAsync });
                                     }
                                     catch (Exception ex)
                                     {
@@ -336,7 +336,7 @@ namespace Mirovex.Core.Server
                 perfCounters = new List<System.Diagnostics.PerformanceCounter>();
                 perfCounterMaxValues = new List<float>();
                 string procId = string.Format("{0}/mono", System.Diagnostics.Process.GetCurrentProcess().Id);
-                foreach (var counter in perfCountersToMonintor)
+                foreach (var counter in perfCountersToMonitor)
                 {
                     System.Diagnostics.PerformanceCounter monoCounter;
                     monoCounter = new System.Diagnostics.PerformanceCounter(counter.Item1, counter.Item2, procId, true);
@@ -360,7 +360,7 @@ namespace Mirovex.Core.Server
             }
         }
 
-        private void ProcessCmcAndReturnResponseThread(object parms)
+        private void ProcessCmdAndReturnResponseThread(object parms)
         {
             object[] array = parms as object[];
             ProcessCmdAndReturnResponse((BufferedStream)array[0], (CmdObject)array[1]);
