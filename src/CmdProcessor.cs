@@ -162,7 +162,7 @@ namespace Mirovex.Core.Server
 
                 default:
                     return false;
-            };
+            }
         }
 
         // The stream that a client's commands are read from and answered on; a subclass may wrap it.
@@ -173,7 +173,7 @@ namespace Mirovex.Core.Server
 
         private void HandleClientComm(object client)
         {
-            const int headerSize = 12; // MessageHeader struct uses 3 ints = 12 bytes
+            const int headerSize = MessageHeader.Size; // MessageHeader struct uses 3 ints = 12 bytes
 
             TcpClient tcpClient = (TcpClient)client;
             MessageHeader header;
@@ -255,9 +255,7 @@ namespace Mirovex.Core.Server
                                 {
                                     try
                                     {
-                                        CmdObject cmdAsync = cobj;
-
-                                        ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessCmdAndReturnResponseThread), new object[] { writeBuffer, cmdAsync });
+                                        ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessCmdAndReturnResponseThread), new object[] { writeBuffer, cobj });
                                     }
                                     catch (Exception ex)
                                     {
@@ -338,8 +336,7 @@ namespace Mirovex.Core.Server
                 string procId = string.Format("{0}/mono", System.Diagnostics.Process.GetCurrentProcess().Id);
                 foreach (var counter in perfCountersToMonitor)
                 {
-                    System.Diagnostics.PerformanceCounter monoCounter;
-                    monoCounter = new System.Diagnostics.PerformanceCounter(counter.Item1, counter.Item2, procId, true);
+                    System.Diagnostics.PerformanceCounter monoCounter = new System.Diagnostics.PerformanceCounter(counter.Item1, counter.Item2, procId, true);
                     perfCounters.Add(monoCounter);
                     perfCounterMaxValues.Add(Single.NaN);
                 }
@@ -469,8 +466,7 @@ namespace Mirovex.Core.Server
             {
                 int mantissa = BitConverter.ToInt32(buf, i * 12);
                 double exponent = BitConverter.ToDouble(buf, i * 12 + 4);
-                Tuple<int,double> matrix1 = new Tuple<int,double>(mantissa,exponent);
-                parms[i] = matrix1;
+                parms[i] = new Tuple<int, double>(mantissa, exponent);
             }
                 
             return parms;
@@ -495,8 +491,7 @@ namespace Mirovex.Core.Server
             {
                 double mantissa = BitConverter.ToDouble(buf, i * 16);
                 double exponent = BitConverter.ToDouble(buf, i * 16 + 8);
-                Tuple<double, double> matrix1 = new Tuple<double, double>(mantissa, exponent);
-                parms[i] = matrix1;
+                parms[i] = new Tuple<double, double>(mantissa, exponent);
             }
 
             return parms;
@@ -513,8 +508,7 @@ namespace Mirovex.Core.Server
             InstrumentCommands.Clear();
 
             // Build a dictionary for the command methods we can perform.
-            int i2 = 0;
-            for (; !(i2 > myArrayMethodInfo.GetUpperBound(0)); i2++)
+            for (int i2 = 0; i2 < myArrayMethodInfo.Length; i2++)
             {
                 try
                 {
@@ -537,8 +531,7 @@ namespace Mirovex.Core.Server
             MethodInfo[] myArrayMethodInfo = myType.GetMethods();
 
             // Build a dictionary for the command methods we can perform.
-            int i2 = 0;
-            for (; !(i2 > myArrayMethodInfo.GetUpperBound(0)); i2++)
+            for (int i2 = 0; i2 < myArrayMethodInfo.Length; i2++)
             {
                 try
                 {
@@ -562,8 +555,7 @@ namespace Mirovex.Core.Server
             MethodInfo[] myArrayMethodInfo = myType.GetMethods();
 
             // Build a dictionary for the command methods we can perform.
-            int i2 = 0;
-            for (; !(i2 > myArrayMethodInfo.GetUpperBound(0)); i2++)
+            for (int i2 = 0; i2 < myArrayMethodInfo.Length; i2++)
             {
                 try
                 {
@@ -637,13 +629,11 @@ namespace Mirovex.Core.Server
 
                         }
 
-                        object[] invokeparams = new object[paraminfo.GetUpperBound(0)+1];
+                        object[] invokeparams = new object[paraminfo.Length];
 
-                        for (int i2 = 0; !(i2 > paraminfo.GetUpperBound(0)); i2++)
+                        for (int i2 = 0; i2 < paraminfo.Length; i2++)
                         {
-                            object theParam = CommandParams[i2];
-
-                            invokeparams[i2] = theParam;
+                            invokeparams[i2] = CommandParams[i2];
                         } // for(i2)
 
                         object methodResult = InstrumentCommands[cobj.Command].Invoke(InstrumentController.Current, invokeparams);
@@ -669,13 +659,11 @@ namespace Mirovex.Core.Server
                         // Perform the requested command
                         ParameterInfo[] paraminfo = ConfigCommands[cobj.Command].GetParameters();
 
-                        object[] invokeparams = new object[paraminfo.GetUpperBound(0) + 1];
+                        object[] invokeparams = new object[paraminfo.Length];
 
-                        for (int i2 = 0; !(i2 > paraminfo.GetUpperBound(0)); i2++)
+                        for (int i2 = 0; i2 < paraminfo.Length; i2++)
                         {
-                            object theParam = CommandParams[i2];
-
-                            invokeparams[i2] = theParam;
+                            invokeparams[i2] = CommandParams[i2];
                         } // for(i2)
 
                         var methodResult = ConfigCommands[cobj.Command].Invoke(ConfigController.Current, invokeparams);
@@ -700,13 +688,11 @@ namespace Mirovex.Core.Server
                         // Perform the requested command
                         ParameterInfo[] paraminfo = SystemCommands[cobj.Command].GetParameters();
 
-                        object[] invokeparams = new object[paraminfo.GetUpperBound(0) + 1];
+                        object[] invokeparams = new object[paraminfo.Length];
 
-                        for (int i2 = 0; !(i2 > paraminfo.GetUpperBound(0)); i2++)
+                        for (int i2 = 0; i2 < paraminfo.Length; i2++)
                         {
-                            object theParam = CommandParams[i2];
-
-                            invokeparams[i2] = theParam;
+                            invokeparams[i2] = CommandParams[i2];
                         } // for(i2)
 
                         object methodResult = SystemCommands[cobj.Command].Invoke(SystemController.Current, invokeparams);
