@@ -696,7 +696,7 @@ namespace Mirovex.Core.Server
                         } // for(i2)
 
                         object methodResult = SystemCommands[cobj.Command].Invoke(SystemController.Current, invokeparams);
-                        
+                        if (methodResult != null)
                         {
                             if (CoreHelper.IsMessageSupported(methodResult))
                             {
