@@ -133,10 +133,6 @@ namespace Mirovex.Core.Server
 				// Get entry assembly and its version info
 				Assembly asm = Assembly.GetEntryAssembly();
 				FileVersionInfo fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(asm.Location);
-				string ver = "";
-				// The value is computed but never used. The log message uses ProductVersion
-				// instead.
-				ver = string.Format("{0}.{1}.{2}", fvi.ProductMajorPart, fvi.ProductMinorPart, fvi.ProductBuildPart);
 				Utils.WriteMsg("Mirovex Core Server " + fvi.ProductVersion, _runMode, EventLogEntryType.Information);
 
 				CreateSystemController();

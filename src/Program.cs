@@ -280,7 +280,7 @@ namespace Mirovex.Core.Server
 			Console.WriteLine();
 			Console.WriteLine("Usage:");
 			Console.WriteLine(string.Format("\t{0} [options]", Assembly.GetExecutingAssembly().ManifestModule.Name));
-			Console.WriteLine(); ;
+			Console.WriteLine();
 			Console.WriteLine("Options:");
 			Console.WriteLine("\t-h\tPrint help screen.");
 			Console.WriteLine("\t-c\tRun in console mode(debug).");
